@@ -184,6 +184,16 @@ namespace SimulatorForm
         }
 
         /// <summary>
+        /// The program's version and copyright come from its own assembly's attributes.
+        /// </summary>
+        private void About_Load(object sender, System.EventArgs e)
+        {
+            System.Diagnostics.FileVersionInfo info = System.Diagnostics.FileVersionInfo.GetVersionInfo(GetType().Assembly.Location);
+            versionText.Text = info.FileVersion;
+            copyrightText.Text = info.LegalCopyright;
+        }
+
+        /// <summary>
         /// These setters only fill read-only boxes and should be called before the box is shown.
         /// </summary>
         public void SetDllVersion(string verString)

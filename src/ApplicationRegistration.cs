@@ -3,6 +3,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Security.Principal;
 
 namespace SimulatorForm
 {
@@ -82,6 +83,22 @@ namespace SimulatorForm
         {
             int i;
             return (int.TryParse(read_string(key, value, default_value.ToString()), out i) ? i : default_value);
+        }
+
+        /// <summary>
+        /// Per-user settings, read from where write puts them. A missing value gives default_value.
+        /// </summary>
+        public static string read_string(string key, string value, string default_value)
+        {
+            RegistryKey k;
+            object o = null;
+
+            k = open_key(Registry.CurrentUser, key);
+            if (k != null) {
+                o = k.GetValue(value);
+            }
+
+            return (o == null ? default_value : o.ToString());
         }
 
     }
@@ -173,7 +190,7 @@ namespace SimulatorForm
         /// under HKLM in a value named by this executable's path. Returns true only once that value
         /// has been written.
         /// </summary>
-        public static bool register_application(string reason)
+        public static bool register_application(ref string reason)
         {
             bool e;
             Exception t = null;
@@ -213,7 +230,7 @@ namespace SimulatorForm
         /// Key paths here are relative to the hive, not to registry_prefix. A missing key counts as
         /// success.
         /// </summary>
-        public static bool delete_value(string key, string value, string reason)
+        public static bool delete_value(string key, string value, ref string reason)
         {
             bool ret;
             Exception e = null;
@@ -245,7 +262,7 @@ namespace SimulatorForm
         /// Deletes the child key only when it has no subkeys and no values, so a parent shared with
         /// other entries survives. A missing parent or child counts as success.
         /// </summary>
-        public static bool delete_key(string parent_key, string key, string reason)
+        public static bool delete_key(string parent_key, string key, ref string reason)
         {
             bool r;
             Exception e = null;
@@ -296,25 +313,75 @@ namespace SimulatorForm
         /// outwards. Each parent is tried only after its child was removed, so its emptiness check
         /// is meaningful.
         /// </summary>
-        public static bool unregister_application(string reason)
+        public static bool unregister_application(ref string reason)
         {
             bool ret;
 
+            ret = false;
             if (elevate_uac("/unregister"))
             {
                 string me = Assembly.GetExecutingAssembly().Location;
-                delete_value(@"Software\BellaDex\MC400\Versions", me, reason);
-                if (delete_key(@"Software\BellaDex\MC400", "Versions", reason))
+                ret = delete_value(@"Software\BellaDex\MC400\Versions", me, ref reason);
+                if (delete_key(@"Software\BellaDex\MC400", "Versions", ref reason))
                 {
-                    if (delete_key(@"Software\BellaDex", "MC400", reason)) 
+                    if (delete_key(@"Software\BellaDex", "MC400", ref reason)) 
                     {
-                        delete_key(@"Software", "BellaDex", reason);
+                        delete_key(@"Software", "BellaDex", ref reason);
                     }
                 }
             }
 
-            ret = true; // a Lie at the moment
             return ret;
+        }
+
+        /// <summary>
+        /// Like unregister_application, but removes every executable's value under Versions, then
+        /// prunes the emptied keys the same way. Returns true only when all of it was removed.
+        /// </summary>
+        public static bool remove_application(ref string reason)
+        {
+            bool ret;
+            RegistryKey k;
+
+            ret = false;
+            if (elevate_uac("/remove"))
+            {
+                ret = true;
+                k = hive.OpenSubKey(@"Software\BellaDex\MC400\Versions", false);
+                if (k != null)
+                {
+                    foreach (string me in k.GetValueNames())
+                    {
+                        ret &= delete_value(@"Software\BellaDex\MC400\Versions", me, ref reason);
+                    }
+                }
+                ret = ret && delete_key(@"Software\BellaDex\MC400", "Versions", ref reason) &&
+                    delete_key(@"Software\BellaDex", "MC400", ref reason) &&
+                    delete_key(@"Software", "BellaDex", ref reason);
+            }
+
+            return ret;
+        }
+
+        /// <summary>
+        /// True when this process already has administrator rights. Otherwise this executable is
+        /// run again elevated with argument, which does the work, and false is returned once it
+        /// has finished.
+        /// </summary>
+        protected static bool elevate_uac(string argument)
+        {
+            bool admin;
+
+            admin = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+            if (!admin)
+            {
+                ProcessStartInfo info = new ProcessStartInfo(Assembly.GetExecutingAssembly().Location, argument);
+                info.Verb = "runas";
+                info.UseShellExecute = true;
+                Process.Start(info).WaitForExit();
+            }
+
+            return admin;
         }
     }
 }

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.IO.Pipes;
 using System.Xml;
 using System.Windows.Forms;
 using System.Threading;
@@ -15,7 +17,7 @@ namespace SimulatorForm
         protected System.Xml.XmlDocument parameters;
 
         protected unsafe void* pipe_server_handle;
-        protected string pipe_name;
+        protected string pipe_name = "MC400Simulator";
         /// <summary>
         /// pipe_run asks the pipe thread to stop, and pipe_running is nonzero while that thread
         /// runs. Both are polled across threads, hence volatile.
@@ -91,7 +93,7 @@ namespace SimulatorForm
         /// registry if name is in the tag table; otherwise it lives only in the XML. Returns false
         /// on any exception, such as a DNS failure, with the error added to reason.
         /// </summary>
-        public bool store(string name, string value, bool permanent, string reason)
+        public bool store(string name, string value, bool permanent, ref string reason)
         {
 			int i;
             object node;
@@ -147,7 +149,7 @@ namespace SimulatorForm
                     uint ip;
 
                     ip = resolve_hostname(value);
-                    ret = store("ip_address", ip.ToString(), permanent, reason);
+                    ret = store("ip_address", ip.ToString(), permanent, ref reason);
                 }
                 else
                 {
@@ -211,6 +213,74 @@ namespace SimulatorForm
         }
 
         /// <summary>
+        /// Serves pipe_name on a background thread until stop(); commands from other copies are
+        /// handed to pipe_command.
+        /// </summary>
+        public void start()
+        {
+            Thread thread;
+
+            pipe_run = 1;
+            pipe_running = 1;
+            thread = new Thread(new ParameterizedThreadStart(pipe_thread));
+            thread.IsBackground = true;
+            thread.Start(this);
+        }
+
+        /// <summary>
+        /// Waits for a client in steps of 100 ms so that stop() is seen. A copy that cannot serve
+        /// pipe_name, because another copy does, ends this thread and runs on without it.
+        /// </summary>
+        protected void pipe_thread()
+        {
+            try
+            {
+                while (pipe_run != 0)
+                {
+                    using (NamedPipeServerStream pipe = new NamedPipeServerStream(pipe_name, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                    {
+                        IAsyncResult connection;
+
+                        connection = pipe.BeginWaitForConnection(null, null);
+                        while (pipe_run != 0 && !connection.AsyncWaitHandle.WaitOne(100))
+                        {
+                        }
+                        if (connection.IsCompleted)
+                        {
+                            string command;
+
+                            pipe.EndWaitForConnection(connection);
+                            command = new StreamReader(pipe).ReadToEnd();
+                            Application.OpenForms[0].Invoke(new invoke_pipe_command(pipe_command), command);
+                        }
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+            finally
+            {
+                pipe_running = 0;
+            }
+        }
+
+        /// <summary>
+        /// Hands command to the copy serving pipe_name; throws when there is none.
+        /// </summary>
+        protected void send_command(string command)
+        {
+            using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", pipe_name, PipeDirection.Out))
+            {
+                pipe.Connect(1000);
+                using (StreamWriter writer = new StreamWriter(pipe))
+                {
+                    writer.Write(command);
+                }
+            }
+        }
+
+        /// <summary>
         /// Pumps messages every 100 ms while waiting, so the UI thread keeps processing. Returns at
         /// once if the thread is not running.
         /// </summary>
@@ -270,7 +340,7 @@ namespace SimulatorForm
                         {
                             // Not permanent, so command-line values are not written to the
                             // registry.
-                            ret &= store(tag[j].xml_tag, kv[1], false, reason);
+                            ret &= store(tag[j].xml_tag, kv[1], false, ref reason);
                         }
                         else
                         {
@@ -282,17 +352,17 @@ namespace SimulatorForm
                         kv[0] = kv[0].ToLower();
                         if (string.Compare(kv[0], "/register") == 0)
                         {
-                            ret = application_registration.register_application(reason);
+                            ret = application_registration.register_application(ref reason);
                             start = false;
                         }
                         else if (string.Compare(kv[0], "/unregister") == 0)
                         {
-                            ret = application_registration.unregister_application(reason);
+                            ret = application_registration.unregister_application(ref reason);
                             start = false;
                         }
                         else if (string.Compare(kv[0], "/remove") == 0)
                         {
-                            ret = application_registration.remove_application(reason);
+                            ret = application_registration.remove_application(ref reason);
                             start = false;
                         }
                         else if (string.Compare(kv[0], "/minimize") == 0 ||
@@ -336,11 +406,11 @@ namespace SimulatorForm
                     {
                         if (mpe_port == null)
                         {
-                            mpe_port = "23"; store("mpe_port", mpe_port, false, reason);
+                            mpe_port = "23"; store("mpe_port", mpe_port, false, ref reason);
                         }
                         if (ip_address == null)
                         {
-                            ip_address = "127.0.0.1"; store("ip_address", ip_address, false, reason);
+                            ip_address = "127.0.0.1"; store("hostname", ip_address, false, ref reason);
                         }
                         instance = "default";
                     }
@@ -375,7 +445,7 @@ namespace SimulatorForm
                             node = read(parameters, value);           // read() applies the Monitor.Enter()/Monitor.Exit()
                             if (null == node)
                             {
-                                store(tag[i].xml_tag, simulator_registry.read_string(tag[i].registry_key, tag[i].registry_tag, tag[i].default_value), false, reason);
+                                store(tag[i].xml_tag, simulator_registry.read_string(tag[i].registry_key, tag[i].registry_tag, tag[i].default_value), false, ref reason);
                             }
                         }
                     }
