@@ -366,7 +366,7 @@ namespace SimulatorForm
         /// <summary>
         /// True when this process already has administrator rights. Otherwise this executable is
         /// run again elevated with argument, which does the work, and false is returned once it
-        /// has finished.
+        /// has finished; where it cannot be elevated, that throws.
         /// </summary>
         protected static bool elevate_uac(string argument)
         {
@@ -375,6 +375,12 @@ namespace SimulatorForm
             admin = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
             if (!admin)
             {
+                // Only Windows elevates with runas: elsewhere the copy started would lack the
+                // rights too and start another in turn.
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                {
+                    throw new UnauthorizedAccessException(argument + " needs administrator rights");
+                }
                 ProcessStartInfo info = new ProcessStartInfo(Assembly.GetExecutingAssembly().Location, argument);
                 info.Verb = "runas";
                 info.UseShellExecute = true;

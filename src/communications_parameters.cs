@@ -258,6 +258,7 @@ namespace SimulatorForm
             }
             catch (Exception)
             {
+                // another copy serves pipe_name: run on without it
             }
             finally
             {

@@ -121,6 +121,23 @@ namespace SimulatorForm.Tests
         }
 
         [Fact]
+        public void unregister_fails_where_only_another_executable_is_registered()
+        {
+            string reason = "";
+
+            Registry.LocalMachine.CreateSubKey(@"Software\BellaDex\MC400\Versions").SetValue("other.exe", "1.0");
+            try
+            {
+                Assert.False(application_registration.unregister_application(ref reason));
+                Assert.Contains("deleting registry value", reason);
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(@"Software\BellaDex", false);
+            }
+        }
+
+        [Fact]
         public void remove_unregisters_every_executable()
         {
             string reason = "";
