@@ -40,6 +40,7 @@ namespace SimulatorForm
                 if (k1 == null) {
                     k1 = k.CreateSubKey(keys[i]);
                 }
+                k.Close();
                 k = k1;
             }
 
@@ -73,6 +74,7 @@ namespace SimulatorForm
             }
             else {
                 k.SetValue(key, value, RegistryValueKind.String);
+                k.Close();
             }
         }
 
@@ -96,6 +98,7 @@ namespace SimulatorForm
             k = open_key(Registry.CurrentUser, key);
             if (k != null) {
                 o = k.GetValue(value);
+                k.Close();
             }
 
             return (o == null ? default_value : o.ToString());
@@ -118,7 +121,7 @@ namespace SimulatorForm
         /// Parts are split on commas and compared numerically from the left: "1,2,3" against
         /// "1,2,10" picks the library. If all shared parts are equal, the one with more parts wins,
         /// and the executable wins a full tie. A failure, such as a missing library or a
-        /// non-numeric part, is shown in a message box.
+        /// non-numeric part, is shown in a message box and gives null.
         /// </summary>
         protected static string version()
         {
@@ -183,7 +186,7 @@ namespace SimulatorForm
                 System.Windows.Forms.MessageBox.Show(e.Message + e.StackTrace, "MC400Simulator");
             }
 
-            return (version.Replace(',', '.')); // all version digits separated by dots
+            return (version == null ? null : version.Replace(',', '.')); // all version digits separated by dots
         }
         /// <summary>
         /// Proceeds only when elevate_uac("/register") returns true. It then stores the version
@@ -220,6 +223,7 @@ namespace SimulatorForm
                         t = ex;
                         reason += string.Format("{0} settting registry value {1}\\{2}={3}\n", t.Message, k.ToString(), v, Assembly.GetExecutingAssembly().Location);
                     }
+                    k.Close();
                 }
             }
 
@@ -254,6 +258,7 @@ namespace SimulatorForm
                     e = ee;
                     reason += string.Format("{0} deleting registry value {1}\\{2}\n", e.Message, k.ToString(), value);
                 }
+                k.Close();
             }
 
             return ret;
@@ -302,7 +307,9 @@ namespace SimulatorForm
                         reason += string.Format("Cannot delete SubKeyTree {0} as it is not empty\n", k.ToString());
                         r = false;
                     }
+                    k.Close();
                 }
+                p.Close();
             }
 
             return r;
@@ -354,6 +361,7 @@ namespace SimulatorForm
                     {
                         ret &= delete_value(@"Software\BellaDex\MC400\Versions", me, ref reason);
                     }
+                    k.Close();
                 }
                 ret = ret && delete_key(@"Software\BellaDex\MC400", "Versions", ref reason) &&
                     delete_key(@"Software\BellaDex", "MC400", ref reason) &&

@@ -128,7 +128,10 @@ namespace SimulatorForm
 		{
 			Text = "MC400Simulator";
             // Scaled to 40x40 to fit the 56x50 picture box.
-            ErrorIcon.Image = new Icon(SystemIcons.Error, 40, 40).ToBitmap();
+			using (Icon icon = new Icon(SystemIcons.Error, 40, 40))
+			{
+				ErrorIcon.Image = icon.ToBitmap();
+			}
 			this.ErrorMessage.Text = ErrorMessage;
 			this.ErrorMessage.SelectionStart = 0;
 			this.ErrorMessage.SelectionLength = 0;
