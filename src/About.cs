@@ -14,7 +14,7 @@ namespace SimulatorForm
     /// button1 is both AcceptButton and CancelButton, so Enter and Esc act as a click on it.
     /// </summary>
     private System.Windows.Forms.Button button1;
-    private System.Windows.Forms.Label nameLlabel;
+    private System.Windows.Forms.Label nameLabel;
         private System.Windows.Forms.Label versionLabel;
         private System.Windows.Forms.Label systemLabel;
         private System.Windows.Forms.TextBox versionText;
@@ -56,7 +56,7 @@ namespace SimulatorForm
     {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(About));
             this.button1 = new System.Windows.Forms.Button();
-            this.nameLlabel = new System.Windows.Forms.Label();
+            this.nameLabel = new System.Windows.Forms.Label();
             this.versionLabel = new System.Windows.Forms.Label();
             this.systemLabel = new System.Windows.Forms.Label();
             this.versionText = new System.Windows.Forms.TextBox();
@@ -77,15 +77,15 @@ namespace SimulatorForm
             this.button1.UseVisualStyleBackColor = true;
             this.button1.Click += new System.EventHandler(this.button1_Click);
             // 
-            // nameLlabel
+            // nameLabel
             // 
-            this.nameLlabel.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.nameLlabel.Location = new System.Drawing.Point(13, 13);
-            this.nameLlabel.Name = "nameLlabel";
-            this.nameLlabel.Size = new System.Drawing.Size(259, 19);
-            this.nameLlabel.TabIndex = 1;
-            this.nameLlabel.Text = "BellaDex Technology MC400 Simulator";
-            this.nameLlabel.TextAlign = System.Drawing.ContentAlignment.TopCenter;
+            this.nameLabel.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.nameLabel.Location = new System.Drawing.Point(13, 13);
+            this.nameLabel.Name = "nameLabel";
+            this.nameLabel.Size = new System.Drawing.Size(259, 19);
+            this.nameLabel.TabIndex = 1;
+            this.nameLabel.Text = "BellaDex Technology MC400 Simulator";
+            this.nameLabel.TextAlign = System.Drawing.ContentAlignment.TopCenter;
             // 
             // versionLabel
             // 
@@ -162,7 +162,7 @@ namespace SimulatorForm
             this.Controls.Add(this.versionText);
             this.Controls.Add(this.systemLabel);
             this.Controls.Add(this.versionLabel);
-            this.Controls.Add(this.nameLlabel);
+            this.Controls.Add(this.nameLabel);
             this.Controls.Add(this.button1);
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.Name = "About";
