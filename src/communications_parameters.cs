@@ -71,12 +71,12 @@ namespace SimulatorForm
             }
             else
             {
-                IPAddress[] IPlocalIP = Dns.GetHostAddresses(host);
+                IPAddress[] addresses = Dns.GetHostAddresses(host);
 
-                for (l = 0; ip == uint.MaxValue && l < IPlocalIP.Length; l++)
+                for (l = 0; ip == uint.MaxValue && l < addresses.Length; l++)
                 {
                     byte[] b;
-                    b = IPlocalIP[l].GetAddressBytes();
+                    b = addresses[l].GetAddressBytes();
 
                     if (b.Length == 4)
                     {
@@ -96,11 +96,10 @@ namespace SimulatorForm
         public bool store(string name, string value, bool permanent, ref string reason)
         {
 			int i;
-            object node;
+            XmlNode node;
             XmlNode root;
             XmlElement xml = null;
             bool ret;
-            Exception e = null;
 
             ret = false;
             // Monitor is re-entrant, so the nested store of ip_address on the same thread does not
@@ -126,7 +125,7 @@ namespace SimulatorForm
                 }
                 else
                 {
-                    ((XmlNode)node).InnerText = value;
+                    node.InnerText = value;
                 }
 
                 if (permanent)
@@ -156,9 +155,8 @@ namespace SimulatorForm
                     ret = true;
                 }
             }
-            catch (Exception ee)
+            catch (Exception e)
             {
-                e = ee;
                 reason += string.Format("{0} storing XML tag <{1}>{2}</{1}>\n", e.Message, name, value);
             }
             finally
@@ -393,10 +391,8 @@ namespace SimulatorForm
                     // problems with the flash file of the instance getting overwritten by the wrong instance!
                     // It may be useful to permit more than one way to define an instance to avoid confusing the customer
                     // so develop a rule of 'higher is more specific, and controlling another
-                    string key_mpe_port = "mpe_port";
-                    string key_ip_address = "ip_address";
-                    mpe_port = read(parameters, key_mpe_port);
-                    ip_address = read(parameters, key_ip_address);
+                    mpe_port = read(parameters, "mpe_port");
+                    ip_address = read(parameters, "ip_address");
                     instance = null;
                     if (mpe_port != null && ip_address != null)
                     {
@@ -439,12 +435,8 @@ namespace SimulatorForm
                         // the fallback.
                         if (tag[i].xml_tag != null && tag[i].registry_key != null && tag[i].registry_tag != null)
                         {
-                            string value;
-                            object node;
-
-                            value = tag[i].xml_tag;
-                            node = read(parameters, value);           // read() applies the Monitor.Enter()/Monitor.Exit()
-                            if (null == node)
+                            // read() applies the Monitor.Enter()/Monitor.Exit()
+                            if (null == read(parameters, tag[i].xml_tag))
                             {
                                 store(tag[i].xml_tag, simulator_registry.read_string(tag[i].registry_key, tag[i].registry_tag, tag[i].default_value), false, ref reason);
                             }
