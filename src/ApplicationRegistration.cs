@@ -163,15 +163,11 @@ namespace SimulatorForm
                 else 
                 {
                     // All shared parts are equal, so the number of parts decides.
-                    long x, y;
-
-                    x = w.Length;
-                    y = v.Length;
-                    if (y > x)  // executable version has more parts than library version: better
+                    if (v.Length > w.Length)  // executable version has more parts than library version: better
                     {
                         version = exe;
                     }
-                    else if (y < x) 
+                    else if (v.Length < w.Length) 
                     {
                         version = lib;
                     }
@@ -195,15 +191,14 @@ namespace SimulatorForm
         /// </summary>
         public static bool register_application(ref string reason)
         {
-            bool e;
-            Exception t = null;
+            bool ret;
             String v;
             RegistryKey k;
             
             // Relative to registry_prefix, which open_key adds.
             const string config = @"Versions";
 
-            e = false;
+            ret = false;
             if (elevate_uac("/register")) 
             {
                 v = version();
@@ -216,18 +211,17 @@ namespace SimulatorForm
 
                         me = Assembly.GetExecutingAssembly().Location;
                         k.SetValue(me, v, RegistryValueKind.String);
-                        e = true;
+                        ret = true;
                     }
-                    catch (Exception ex)
+                    catch (Exception e)
                     {
-                        t = ex;
-                        reason += string.Format("{0} settting registry value {1}\\{2}={3}\n", t.Message, k.ToString(), v, Assembly.GetExecutingAssembly().Location);
+                        reason += string.Format("{0} settting registry value {1}\\{2}={3}\n", e.Message, k.ToString(), v, Assembly.GetExecutingAssembly().Location);
                     }
                     k.Close();
                 }
             }
 
-            return e;
+            return ret;
         }
 
         /// <summary>
@@ -237,7 +231,6 @@ namespace SimulatorForm
         public static bool delete_value(string key, string value, ref string reason)
         {
             bool ret;
-            Exception e = null;
             RegistryKey k;
 
             ret = false;
@@ -253,9 +246,8 @@ namespace SimulatorForm
                     k.DeleteValue(value);
                     ret = true;
                 }
-                catch (Exception ee)
+                catch (Exception e)
                 {
-                    e = ee;
                     reason += string.Format("{0} deleting registry value {1}\\{2}\n", e.Message, k.ToString(), value);
                 }
                 k.Close();
@@ -270,7 +262,6 @@ namespace SimulatorForm
         public static bool delete_key(string parent_key, string key, ref string reason)
         {
             bool r;
-            Exception e = null;
             RegistryKey p, k;
 
             r = false;
@@ -295,9 +286,8 @@ namespace SimulatorForm
                             p.DeleteSubKeyTree(key);
                             r = true;
                         }
-                        catch (Exception ee)
+                        catch (Exception e)
                         {
-                            e = ee;
                             reason += string.Format("{0} deleting registry SubKeyTree {1}\\{2}\n", e.Message, p.ToString(), key);
                         }
 
